@@ -27,7 +27,9 @@ public class PluginTests : IDisposable
 
     static HighFashionHuntressPlugin LoadPlugin() => new GameObject("HighFashionHuntress").AddComponent<HighFashionHuntressPlugin>();
 
-    static SkinDef[] Skins(GameObject body) => body.GetComponent<ModelLocator>().modelTransform.gameObject.GetComponent<ModelSkinController>().skins;
+    static GameObject Model(GameObject body) => body.GetComponent<ModelLocator>().modelTransform.gameObject;
+
+    static SkinDef[] Skins(GameObject body) => Model(body).GetComponent<ModelSkinController>().skins;
 
     [Fact]
     public void Load_SetsInstanceAndLoggerAndLoadsTheBundle()
@@ -69,7 +71,8 @@ public class PluginTests : IDisposable
     {
         LoadPlugin();
         var body = ContentManager.HuntressBody();
-        var model = body.GetComponent<ModelLocator>().modelTransform.gameObject;
+        var model = Model(body);
+        var renderers = model.GetComponentsInChildren<Renderer>(true);
         ContentManager.SetBodyPrefabs(body);
 
         var skins = Skins(body);
@@ -80,7 +83,7 @@ public class PluginTests : IDisposable
             Assert.Same(skins[0], Assert.Single(skin.baseSkins));
             Assert.Same(model, skin.rootObject);
             Assert.Null(skin.unlockableDef);
-            Assert.All(skin.rendererInfos, info => Assert.Contains(info.renderer, model.GetComponentsInChildren<Renderer>(true)));
+            Assert.All(skin.rendererInfos, info => Assert.Contains(info.renderer, renderers));
         });
         Assert.Equal(new[]
         {
@@ -123,7 +126,7 @@ public class PluginTests : IDisposable
     public void SkinThatCannotBeBuilt_IsSkippedWithAWarningAndTheError(string fault)
     {
         var body = ContentManager.HuntressBody();
-        var model = body.GetComponent<ModelLocator>().modelTransform.gameObject;
+        var model = Model(body);
         if (fault == "a renderer missing")
             model.GetComponentsInChildren<Renderer>(true).First(renderer => renderer.name == "BowMesh").name = "Bow";
         if (fault == "a model with no skins")
