@@ -87,9 +87,8 @@ namespace HighFashionHuntress
         static void LanguageLoadStrings(Action<Language> orig, Language self)
         {
             // The game's strings load first, so the three tokens set after it win. They are set
-            // for every language; the lowercased language name is not used.
+            // for every language.
             orig(self);
-            string currentLanguageName = self.name.ToLower();
 				self.SetStringByToken("CALRARIO_SKIN_MAGICIAN_NAME", "Magician");
 				// The displayed name keeps the underscore, unlike the "Morning Glory" skin name.
 				self.SetStringByToken("CALRARIO_SKIN_MORNING_GLORY_NAME", "Morning_Glory");
